@@ -53,7 +53,8 @@ namespace BusyLedgerCreate
             bool busyGroupsUpdated = false;
 
             // Initialize Busy COM object
-            Type busyType = Type.GetTypeFromProgID("Busy2L21.CFixedInterFace");
+            // Where no Busy is registered (Linux), take the Busy2L21 stand-in that ships with the program
+            Type busyType = Type.GetTypeFromProgID("Busy2L21.CFixedInterFace") ?? Type.GetType("Busy2L21.CFixedInterFace, Busy2L21");
             dynamic g_FI = Activator.CreateInstance(busyType);
 
             // Determine connection mode (MSSQL or Local DB)
@@ -283,7 +284,8 @@ namespace BusyLedgerCreate
                                         RSCompanyData.MoveNext();
                                     }
                                 }
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(RSCompanyData);
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(RSCompanyData))
+                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(RSCompanyData);
                             }
                             companyDataUpdated = true;
                         }
@@ -319,7 +321,8 @@ namespace BusyLedgerCreate
                                     RSBusyGroups.MoveNext();
                                 }
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(RSBusyGroups);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(RSBusyGroups))
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(RSBusyGroups);
                             busyGroupsUpdated = true;
                         }
                     }
@@ -340,8 +343,10 @@ namespace BusyLedgerCreate
             InsertOrUpdateLastUpdateDate(dbPath);
 
             // Release COM objects
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(RS);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(g_FI);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(RS))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(RS);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(g_FI))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(g_FI);
         }
 
         // Function to generate PDFs
