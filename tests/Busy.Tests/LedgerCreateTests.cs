@@ -57,32 +57,40 @@ namespace Busy.Tests
                 Assert.Equal(2, Occurrences(output, "No changes detected; skipping PDF generation and database update."));
                 Assert.Equal(before, Workspace.Query(workspace.PartyDb, fileNames));
 
-                // A new voucher line of 1000 for party 201
-                Workspace.Execute(workspace.CompanyFile, "INSERT INTO Tran2 VALUES (201, 1000)");
+                // A new voucher line of 0.50 for party 201
+                Workspace.Execute(workspace.CompanyFile, "INSERT INTO Tran2 VALUES (201, 0.5)");
                 (exitCode, output) = workspace.Run(Workspace.LedgerCreate, "test-token", workspace.Company);
                 Assert.Equal(0, exitCode);
                 Assert.Equal(1, Occurrences(output, "No changes detected; skipping PDF generation and database update."));
                 List<object[]> after = Workspace.Query(workspace.PartyDb, fileNames);
-                Assert.Equal(new object[] { "201", before[0][1], 10500.0 }, after[0]);
+                Assert.Equal(new object[] { "201", before[0][1], 9500.5 }, after[0]);
                 Assert.Equal(before[1], after[1]);
                 Assert.Equal(new[] { before[0][1] + "_encrypted.pdf" }, Directory.GetFiles(Path.Combine(workspace.LedgerFolder, "201")).Select(Path.GetFileName));
             }
         }
 
-        // Without ENCRYPTION_KEY the plain PDF that Busy wrote stays
+        // Without ENCRYPTION_KEY the plain PDF that Busy wrote stays and the party keeps its old balance, so the next run tries again
         [Fact]
-        public void KeepsThePlainPdfWhenItCannotBeEncrypted()
+        public void KeepsTheOldBalanceWhenTheLedgerCannotBeEncrypted()
         {
             using (Workspace workspace = new Workspace())
             {
+                workspace.Run(Workspace.LedgerCreate, "test-token", workspace.Company);
+                string file = Path.Combine(workspace.LedgerFolder, "201", (string)Workspace.Query(workspace.PartyDb, "SELECT file_name FROM party_information WHERE party_master_code = '201'").Single()[0]);
+                string balance = "SELECT balance FROM party_information WHERE party_master_code = '201'";
+                Workspace.Execute(workspace.CompanyFile, "INSERT INTO Tran2 VALUES (201, 1000)");
+
                 workspace.Env.Remove("ENCRYPTION_KEY");
                 (int exitCode, string output) = workspace.Run(Workspace.LedgerCreate, "test-token", workspace.Company);
-
                 Assert.Equal(0, exitCode);
                 Assert.Contains("Encrypted file not found. Skipping deletion of the original file.", output);
-                string file = Path.Combine(workspace.LedgerFolder, "201", (string)Workspace.Query(workspace.PartyDb, "SELECT file_name FROM party_information WHERE party_master_code = '201'").Single()[0]);
                 Assert.StartsWith("%PDF-", File.ReadAllText(file + ".pdf"));
-                Assert.False(File.Exists(file + "_encrypted.pdf"));
+                Assert.Equal(9500.0, Workspace.Query(workspace.PartyDb, balance).Single()[0]);
+
+                workspace.Env["ENCRYPTION_KEY"] = Workspace.Key;
+                Assert.Equal(0, workspace.Run(Workspace.LedgerCreate, "test-token", workspace.Company).ExitCode);
+                Assert.Equal(10500.0, Workspace.Query(workspace.PartyDb, balance).Single()[0]);
+                Assert.False(File.Exists(file + ".pdf"));
             }
         }
 

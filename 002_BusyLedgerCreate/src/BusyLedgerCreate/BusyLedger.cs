@@ -195,7 +195,7 @@ namespace BusyLedgerCreate
                     decimal mssqlBalance = Math.Round(Math.Abs(Convert.ToDecimal(RS.Fields["Closing"].Value)), 2);
 
                     // generate pdf only if there is change in balance
-                    if ((int)sqliteBalance != (int)mssqlBalance)
+                    if (sqliteBalance != mssqlBalance)
                     {
                         shouldGeneratePdf = true;
                     }
@@ -219,36 +219,39 @@ namespace BusyLedgerCreate
                         string ledgerFilePath = baseFilePath;
 
                         // Generate a new ledger PDF, overwriting the old one if it exists
-                        GenerateLedgerPDF(g_FI, RS, ledgerFilePath, ledgerStartDate);
+                        bool ledgerCreated = GenerateLedgerPDF(g_FI, RS, ledgerFilePath, ledgerStartDate);
 
-                        // Insert or update party information in SQLite
-                        using (var connection = new SQLiteConnection($"Data Source={dbPath};Version=3;"))
+                        // Insert or update party information in SQLite, once its encrypted ledger is written; else a later run tries again
+                        if (ledgerCreated)
                         {
-                            connection.Open();
-                            string insertOrUpdateQuery = @"INSERT INTO party_information (party_name, balance_type, balance, comp_print_name, party_master_code, whatsapp_no, group_name, status, updated_at, created_at, file_name)
-                                               VALUES (@partyName, @balanceType, @balance, @compPrintName, @partyMasterCode, @whatsappNo, @groupName, @status, @updatedAt, @createdAt, @fileName)
-                                               ON CONFLICT(party_master_code) DO UPDATE SET
-                                               balance = @balance,
-                                               balance_type = @balanceType,
-                                               whatsapp_no = @whatsappNo,
-                                               group_name = @groupName,
-                                               status = @status,
-                                               updated_at = @updatedAt,
-                                               file_name = @fileName;";
-                            using (var command = new SQLiteCommand(insertOrUpdateQuery, connection))
+                            using (var connection = new SQLiteConnection($"Data Source={dbPath};Version=3;"))
                             {
-                                command.Parameters.AddWithValue("@partyName", RS.Fields["PartyName"].Value.ToString().Trim());
-                                command.Parameters.AddWithValue("@balanceType", Convert.ToDecimal(RS.Fields["Closing"].Value) < 0 ? "Cr" : "Dr"); // Negative for Credit, Positive for Debit
-                                command.Parameters.AddWithValue("@balance", mssqlBalance);
-                                command.Parameters.AddWithValue("@compPrintName", printName);
-                                command.Parameters.AddWithValue("@partyMasterCode", code);
-                                command.Parameters.AddWithValue("@whatsappNo", RS.Fields["whatsappno"].Value.ToString().Trim());
-                                command.Parameters.AddWithValue("@groupName", RS.Fields["GroupName"].Value.ToString().Trim());
-                                command.Parameters.AddWithValue("@status", "pending");
-                                command.Parameters.AddWithValue("@updatedAt", DateTime.Now);
-                                command.Parameters.AddWithValue("@createdAt", DateTime.Now);
-                                command.Parameters.AddWithValue("@fileName", uuid);
-                                command.ExecuteNonQuery();
+                                connection.Open();
+                                string insertOrUpdateQuery = @"INSERT INTO party_information (party_name, balance_type, balance, comp_print_name, party_master_code, whatsapp_no, group_name, status, updated_at, created_at, file_name)
+                                                   VALUES (@partyName, @balanceType, @balance, @compPrintName, @partyMasterCode, @whatsappNo, @groupName, @status, @updatedAt, @createdAt, @fileName)
+                                                   ON CONFLICT(party_master_code) DO UPDATE SET
+                                                   balance = @balance,
+                                                   balance_type = @balanceType,
+                                                   whatsapp_no = @whatsappNo,
+                                                   group_name = @groupName,
+                                                   status = @status,
+                                                   updated_at = @updatedAt,
+                                                   file_name = @fileName;";
+                                using (var command = new SQLiteCommand(insertOrUpdateQuery, connection))
+                                {
+                                    command.Parameters.AddWithValue("@partyName", RS.Fields["PartyName"].Value.ToString().Trim());
+                                    command.Parameters.AddWithValue("@balanceType", Convert.ToDecimal(RS.Fields["Closing"].Value) < 0 ? "Cr" : "Dr"); // Negative for Credit, Positive for Debit
+                                    command.Parameters.AddWithValue("@balance", mssqlBalance);
+                                    command.Parameters.AddWithValue("@compPrintName", printName);
+                                    command.Parameters.AddWithValue("@partyMasterCode", code);
+                                    command.Parameters.AddWithValue("@whatsappNo", RS.Fields["whatsappno"].Value.ToString().Trim());
+                                    command.Parameters.AddWithValue("@groupName", RS.Fields["GroupName"].Value.ToString().Trim());
+                                    command.Parameters.AddWithValue("@status", "pending");
+                                    command.Parameters.AddWithValue("@updatedAt", DateTime.Now);
+                                    command.Parameters.AddWithValue("@createdAt", DateTime.Now);
+                                    command.Parameters.AddWithValue("@fileName", uuid);
+                                    command.ExecuteNonQuery();
+                                }
                             }
                         }
 
@@ -350,7 +353,7 @@ namespace BusyLedgerCreate
         }
 
         // Function to generate PDFs
-        static void GenerateLedgerPDF(dynamic g_FI, dynamic RS1, string Wt_path, string ledgerStartDate)
+        static bool GenerateLedgerPDF(dynamic g_FI, dynamic RS1, string Wt_path, string ledgerStartDate)
         {
             try
             {
@@ -377,14 +380,15 @@ namespace BusyLedgerCreate
                     Console.WriteLine("Ledger Created");
                     string encryptedFilePath = Wt_path + "_encrypted.pdf";
                     string filePath = Wt_path + ".pdf";
-                    EncryptPdfFile(filePath, encryptedFilePath, Environment.GetEnvironmentVariable("ENCRYPTION_KEY"), Environment.GetEnvironmentVariable("INITIALIZATION_VECTOR"));
+                    bool encrypted = EncryptPdfFile(filePath, encryptedFilePath, Environment.GetEnvironmentVariable("ENCRYPTION_KEY"), Environment.GetEnvironmentVariable("INITIALIZATION_VECTOR"));
 
-                    // Check if encrypted file exists before deleting the original
-                    if (File.Exists(encryptedFilePath))
+                    // Check if this run encrypted the file before deleting the original
+                    if (encrypted && File.Exists(encryptedFilePath))
                     {
                         Console.WriteLine("Encrypted file created successfully. Deleting the original file.");
                         File.Delete(filePath); // Delete the original file after successful encryption
                         Console.WriteLine("Original file deleted successfully.");
+                        return true;
                     }
                     else
                     {
@@ -407,9 +411,10 @@ namespace BusyLedgerCreate
                 Console.WriteLine("Error: " + ex.Message);
                 Console.WriteLine("Stack Trace: " + ex.StackTrace);
             }
+            return false;
         }
         // Function to encrypt the PDF file using AES CBC
-        private static void EncryptPdfFile(string filePath, string encryptedFilePath, string encryptionKey, string iv)
+        private static bool EncryptPdfFile(string filePath, string encryptedFilePath, string encryptionKey, string iv)
         {
             try
             {
@@ -443,10 +448,12 @@ namespace BusyLedgerCreate
                 }
 
                 Console.WriteLine("PDF file encrypted successfully.");
+                return true;
             }
             catch (Exception e)
             {
                 Console.WriteLine("Error while encrypting PDF: " + e.Message);
+                return false;
             }
         }
 

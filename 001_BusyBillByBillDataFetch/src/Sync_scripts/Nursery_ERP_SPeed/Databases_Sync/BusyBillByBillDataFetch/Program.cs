@@ -58,23 +58,39 @@ namespace BusyBillByBillDataGet
             {
                 sqliteConnection.Open();
 
-                // Step 3: Create table if it doesn't exist
+                // Step 3: Create table if it doesn't exist; a table of an older run, with reference_number unique on its own, is made again
+                string oldTableQuery = "SELECT sql FROM sqlite_master WHERE type = 'table' AND name = 'bill_by_bill'";
+                using (SQLiteCommand oldTableCommand = new SQLiteCommand(oldTableQuery, sqliteConnection))
+                {
+                    if (Convert.ToString(oldTableCommand.ExecuteScalar()).Contains("reference_number TEXT UNIQUE"))
+                    {
+                        oldTableCommand.CommandText = "DROP TABLE bill_by_bill";
+                        oldTableCommand.ExecuteNonQuery();
+                    }
+                }
                 string createTableQuery = @"CREATE TABLE IF NOT EXISTS bill_by_bill (
                                             id INTEGER PRIMARY KEY AUTOINCREMENT,
                                             account_name TEXT,
                                             transaction_date TEXT,
                                             transaction_type TEXT,
-                                            reference_number TEXT UNIQUE,
+                                            reference_number TEXT,
                                             total_reference_amount REAL,
                                             total_pending_amount REAL,
                                             is_due TEXT,
                                             due_date TEXT,
                                             days_until_due INTEGER,
-                                            master_code TEXT
+                                            master_code TEXT,
+                                            UNIQUE (reference_number, master_code, transaction_type)
                                            );";
                 using (SQLiteCommand createTableCommand = new SQLiteCommand(createTableQuery, sqliteConnection))
                 {
                     createTableCommand.ExecuteNonQuery();
+                }
+
+                // Step 4: Note the stored bills; each one that Busy still returns as open is struck off in Step 7
+                using (SQLiteCommand paidBillsCommand = new SQLiteCommand("CREATE TEMP TABLE paid_bills AS SELECT id FROM bill_by_bill", sqliteConnection))
+                {
+                    paidBillsCommand.ExecuteNonQuery();
                 }
 
                 if (dataSource == "MSSQL")
@@ -84,6 +100,12 @@ namespace BusyBillByBillDataGet
                 else
                 {
                     RunBillByBillQueryAccess(accessDbPath, sqliteConnection);
+                }
+
+                // Step 9: Remove the bills that Busy no longer returns, as they are paid in full
+                using (SQLiteCommand deletePaidCommand = new SQLiteCommand("DELETE FROM bill_by_bill WHERE id IN (SELECT id FROM paid_bills)", sqliteConnection))
+                {
+                    Console.WriteLine($"Paid bills removed: {deletePaidCommand.ExecuteNonQuery()}");
                 }
             }
         }
@@ -139,8 +161,8 @@ namespace BusyBillByBillDataGet
                             CONVERT(VARCHAR, TD.Date, 105) AS Transaction_Date,
                             TD.Transaction_Type AS Transaction_Type,
                             TD.Reference_Number AS Reference_Number,
-                            SUM(CONVERT(INT, TD.Reference_Amount)) AS Total_Reference_Amount,
-                            SUM(CONVERT(INT, TD.Pending_Amount)) AS Total_Pending_Amount,
+                            SUM(TD.Reference_Amount) AS Total_Reference_Amount,
+                            SUM(TD.Pending_Amount) AS Total_Pending_Amount,
                             CASE WHEN (TD.Days_Past_Due - TD.Days_Until_Due) < 1 THEN 'YES' ELSE 'NO' END AS Is_Due,
                             CONVERT(VARCHAR, TD.Due_Date, 105) AS Due_Date,
                             CONVERT(INT, TD.Days_Until_Due) AS Days_Until_Due,
@@ -273,15 +295,24 @@ namespace BusyBillByBillDataGet
         
         static void UpsertBillByBillRecord(SQLiteConnection sqliteConnection, string accountName, string transactionDate, string transactionType, string referenceNumber, double totalReferenceAmount, double totalPendingAmount, string isDue, string dueDate, int daysUntilDue, string masterCode)
         {
-            // Check if the Reference_Number exists in the SQLite database
-            string checkQuery = "SELECT total_reference_amount, total_pending_amount, is_due, due_date, days_until_due FROM bill_by_bill WHERE reference_number = @reference_number";
+            // Check if the Reference_Number exists in the SQLite database for this party and transaction type
+            string checkQuery = "SELECT total_reference_amount, total_pending_amount, is_due, due_date, days_until_due, id FROM bill_by_bill WHERE reference_number = @reference_number AND master_code = @master_code AND transaction_type = @transaction_type";
             using (SQLiteCommand checkCommand = new SQLiteCommand(checkQuery, sqliteConnection))
             {
                 checkCommand.Parameters.AddWithValue("@reference_number", referenceNumber);
+                checkCommand.Parameters.AddWithValue("@master_code", masterCode);
+                checkCommand.Parameters.AddWithValue("@transaction_type", transactionType);
                 using (SQLiteDataReader sqliteReader = checkCommand.ExecuteReader())
                 {
                     if (sqliteReader.Read())
                     {
+                        // Busy still returns this bill as open: strike it off the paid bills
+                        using (SQLiteCommand openBillCommand = new SQLiteCommand("DELETE FROM paid_bills WHERE id = @id", sqliteConnection))
+                        {
+                            openBillCommand.Parameters.AddWithValue("@id", sqliteReader.GetInt64(5));
+                            openBillCommand.ExecuteNonQuery();
+                        }
+
                         // Step 8: Compare the fields
                         double storedTotalReferenceAmount = sqliteReader.GetDouble(0);
                         double storedTotalPendingAmount = sqliteReader.GetDouble(1);
@@ -313,7 +344,7 @@ namespace BusyBillByBillDataGet
                                                         transaction_date = @transaction_date,
                                                         transaction_type = @transaction_type,
                                                         master_code = @master_code
-                                                    WHERE reference_number = @reference_number";
+                                                    WHERE reference_number = @reference_number AND master_code = @master_code AND transaction_type = @transaction_type";
                             using (SQLiteCommand updateCommand = new SQLiteCommand(updateQuery, sqliteConnection))
                             {
                                 updateCommand.Parameters.AddWithValue("@total_reference_amount", totalReferenceAmount);
