@@ -16,9 +16,9 @@ namespace Busy.Tests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
         static readonly string Output = Path.GetRelativePath(Path.Combine(Root, "tests", "Busy.Tests"), AppContext.BaseDirectory);
-        public static readonly string LedgerCreateFolder = Path.Combine(Root, "002_BusyLedgerCreate", "src", "BusyLedgerCreate", Output);
+        public static readonly string LedgerCreateFolder = Path.Combine(Root, "src", "BusyLedgerCreate", Output);
         public static readonly string LedgerCreate = Path.Combine(LedgerCreateFolder, "BusyLedgerCreate.dll");
-        public static readonly string BillByBill = Path.Combine(Root, "001_BusyBillByBillDataFetch", "src", "Sync_scripts", "Nursery_ERP_SPeed", "Databases_Sync", "BusyBillByBillDataFetch", Output, "BusyBillByBillDataFetch.dll");
+        public static readonly string BillByBill = Path.Combine(Root, "src", "BusyBillByBillDataFetch", Output, "BusyBillByBillDataFetch.dll");
         public const string Key = "000102030405060708090a0b0c0d0e0f101112131415161718191a1b1c1d1e1f";
         public const string IV = "0f0e0d0c0b0a09080706050403020100";
 
