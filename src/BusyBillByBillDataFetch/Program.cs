@@ -19,7 +19,7 @@ namespace BusyBillByBillDataGet
             }
 
             string token = args[0]; // The authentication token passed as the first argument
-            string fromDate = args[1]; // The from date passed as the second argument
+            string busyCompanyCode = args[1]; // The Busy company code passed as the second argument
 
             // Load the .env file
             Env.Load();
@@ -44,14 +44,14 @@ namespace BusyBillByBillDataGet
             string dataSource = Environment.GetEnvironmentVariable("MODE");
             string appDataPath = Environment.GetEnvironmentVariable("APP_DATA_PATH");
             string financeYearLastDigits = Environment.GetEnvironmentVariable("FINANCIAL_YEAR_LAST_DIGITS");
-            string msslqDbName = $"Busy{fromDate}_db120{financeYearLastDigits}";
+            string mssqlDbName = $"Busy{busyCompanyCode}_db120{financeYearLastDigits}";
             string sqlite3DbName = $"party_information.db";
-            string binder = "\\";
+            string pathSeparator = "\\";
 
             // SQLite connection to create the database
-            string sqliteDbPath = Path.Combine(appDataPath, fromDate, "ledger", sqlite3DbName); // Combine the path with the folder name and file name
+            string sqliteDbPath = Path.Combine(appDataPath, busyCompanyCode, "ledger", sqlite3DbName); // Combine the path with the folder name and file name
 
-            string accessDbPath = $"{busyDataPath}{binder}{fromDate}{binder}db120{financeYearLastDigits}.bds";
+            string accessDbPath = $"{busyDataPath}{pathSeparator}{busyCompanyCode}{pathSeparator}db120{financeYearLastDigits}.bds";
             Console.WriteLine("SqLite Db Path." + sqliteDbPath);
 
             using (SQLiteConnection sqliteConnection = new SQLiteConnection($"Data Source={sqliteDbPath};Version=3;"))
@@ -95,7 +95,7 @@ namespace BusyBillByBillDataGet
 
                 if (dataSource == "MSSQL")
                 {
-                    RunBillByBillQueryMSSQL(serverName, userName, password, msslqDbName, sqliteConnection);
+                    RunBillByBillQueryMSSQL(serverName, userName, password, mssqlDbName, sqliteConnection);
                 }
                 else
                 {
@@ -110,9 +110,9 @@ namespace BusyBillByBillDataGet
             }
         }
 
-        static void RunBillByBillQueryMSSQL(string serverName, string username, string password, string msslqDbName, SQLiteConnection sqliteConnection)
+        static void RunBillByBillQueryMSSQL(string serverName, string username, string password, string mssqlDbName, SQLiteConnection sqliteConnection)
         {
-            string serverConnectionString = $"Server={serverName};Database={msslqDbName};User Id={username};Password={password};";
+            string serverConnectionString = $"Server={serverName};Database={mssqlDbName};User Id={username};Password={password};";
             using (SqlConnection serverConnection = new SqlConnection(serverConnectionString))
             {
                 serverConnection.Open();
@@ -221,7 +221,7 @@ namespace BusyBillByBillDataGet
                 // Step 5: Execute the main query from the Access database
                 string query = $@"
                                     SELECT 
-                                        V.ACCOUNTnAME AS Account_Name,
+                                        V.AccountName AS Account_Name,
                                         V.mastercode1,
                                         FORMAT(V.Date, 'dd-mm-yyyy') AS Formatted_Date,
                                         V.TYPE AS Transaction_Type,
@@ -234,7 +234,7 @@ namespace BusyBillByBillDataGet
                                         V.whatsappno
                                     FROM 
                                         (SELECT 
-                                            (SELECT Name FROM Master1 WHERE Code = T3.MasterCode1) AS ACCOUNTnAME,
+                                            (SELECT Name FROM Master1 WHERE Code = T3.MasterCode1) AS AccountName,
                                             T3.MasterCode1 AS mastercode1,
                                             T3.Date,
                                             IIf(T3.Vchtype = 1, 'OpBl', 'SALE') AS TYPE,
@@ -254,7 +254,7 @@ namespace BusyBillByBillDataGet
                                             AND T3.RecType = 1
                                         ) AS V  
                                     GROUP BY 
-                                        V.ACCOUNTnAME, 
+                                        V.AccountName, 
                                         V.mastercode1,
                                         V.Date, 
                                         V.TYPE, 
