@@ -70,7 +70,7 @@ namespace BusyLedgerCreate
             Console.WriteLine("Connection successful");
 
             // Query to fetch party ledger data
-            string SQLSO = @"
+            string SQLPartyLedger = @"
                             SELECT 
                                 Master.Name AS PartyName,
                                 Master.Code,
@@ -99,10 +99,10 @@ namespace BusyLedgerCreate
                                 Master.Code,
                                 Master.whatsappno,
                                 Master.GroupName;";
-            RS = g_FI.GetRecordset(SQLSO);
-            string SQLSOCompCode = "SELECT PrintName FROM Company";
-            dynamic RS2 = g_FI.GetRecordsetFromCompanyDB(SQLSOCompCode);
-            string printName = (RS2.RecordCount > 0) ? RS2.Fields["PrintName"].Value.ToString() : "Unknown Company"; // Fetch the comp name
+            RS = g_FI.GetRecordset(SQLPartyLedger);
+            string SQLCompanyPrintName = "SELECT PrintName FROM Company";
+            dynamic RSCompany = g_FI.GetRecordsetFromCompanyDB(SQLCompanyPrintName);
+            string printName = (RSCompany.RecordCount > 0) ? RSCompany.Fields["PrintName"].Value.ToString() : "Unknown Company"; // Fetch the comp name
 
             // Create central database
             string companyFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, busyCompanyCode, "ledger");
@@ -191,11 +191,11 @@ namespace BusyLedgerCreate
                         }
                     }
 
-                    // Get the balance from MSSQL for comparison
-                    decimal mssqlBalance = Math.Round(Math.Abs(Convert.ToDecimal(RS.Fields["Closing"].Value)), 2);
+                    // Get the balance from Busy for comparison
+                    decimal busyBalance = Math.Round(Math.Abs(Convert.ToDecimal(RS.Fields["Closing"].Value)), 2);
 
                     // generate pdf only if there is change in balance
-                    if (sqliteBalance != mssqlBalance)
+                    if (sqliteBalance != busyBalance)
                     {
                         shouldGeneratePdf = true;
                     }
@@ -214,9 +214,8 @@ namespace BusyLedgerCreate
                         }
 
                         // Always use the existing UUID from the database if available
-                        string baseFilePath = Path.Combine(partyFolderPath, uuid ?? "");
                         // The file path will be the same every time, so it will overwrite the existing file
-                        string ledgerFilePath = baseFilePath;
+                        string ledgerFilePath = Path.Combine(partyFolderPath, uuid ?? "");
 
                         // Generate a new ledger PDF, overwriting the old one if it exists
                         bool ledgerCreated = GenerateLedgerPDF(g_FI, RS, ledgerFilePath, ledgerStartDate);
@@ -241,7 +240,7 @@ namespace BusyLedgerCreate
                                 {
                                     command.Parameters.AddWithValue("@partyName", RS.Fields["PartyName"].Value.ToString().Trim());
                                     command.Parameters.AddWithValue("@balanceType", Convert.ToDecimal(RS.Fields["Closing"].Value) < 0 ? "Cr" : "Dr"); // Negative for Credit, Positive for Debit
-                                    command.Parameters.AddWithValue("@balance", mssqlBalance);
+                                    command.Parameters.AddWithValue("@balance", busyBalance);
                                     command.Parameters.AddWithValue("@compPrintName", printName);
                                     command.Parameters.AddWithValue("@partyMasterCode", code);
                                     command.Parameters.AddWithValue("@whatsappNo", RS.Fields["whatsappno"].Value.ToString().Trim());
@@ -353,7 +352,7 @@ namespace BusyLedgerCreate
         }
 
         // Function to generate PDFs
-        static bool GenerateLedgerPDF(dynamic g_FI, dynamic RS1, string Wt_path, string ledgerStartDate)
+        static bool GenerateLedgerPDF(dynamic g_FI, dynamic RS1, string ledgerFilePath, string ledgerStartDate)
         {
             try
             {
@@ -367,19 +366,19 @@ namespace BusyLedgerCreate
                 var args = arguments.ToArray();
 
                 // Trim the path
-                Wt_path = Wt_path.Trim();
-                Console.WriteLine("Trimmed Wt_path: " + Wt_path);
+                ledgerFilePath = ledgerFilePath.Trim();
+                Console.WriteLine("Trimmed Wt_path: " + ledgerFilePath);
 
                 // Ask Busy to create the ledger file at the given path
-                bool attachmentPathResult = g_FI.GetAttachmentPathForEmailQuery(19, args, Wt_path);
+                bool attachmentPathResult = g_FI.GetAttachmentPathForEmailQuery(19, args, ledgerFilePath);
                 // Optional: Output to indicate success
                 Console.WriteLine("GetAttachmentPathForEmailQuery result: " + attachmentPathResult.ToString());
 
                 if (attachmentPathResult)
                 {
                     Console.WriteLine("Ledger Created");
-                    string encryptedFilePath = Wt_path + "_encrypted.pdf";
-                    string filePath = Wt_path + ".pdf";
+                    string encryptedFilePath = ledgerFilePath + "_encrypted.pdf";
+                    string filePath = ledgerFilePath + ".pdf";
                     bool encrypted = EncryptPdfFile(filePath, encryptedFilePath, Environment.GetEnvironmentVariable("ENCRYPTION_KEY"), Environment.GetEnvironmentVariable("INITIALIZATION_VECTOR"));
 
                     // Check if this run encrypted the file before deleting the original
