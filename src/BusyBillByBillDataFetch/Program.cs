@@ -45,7 +45,7 @@ namespace BusyBillByBillDataGet
             string appDataPath = Environment.GetEnvironmentVariable("APP_DATA_PATH");
             string financeYearLastDigits = Environment.GetEnvironmentVariable("FINANCIAL_YEAR_LAST_DIGITS");
             string mssqlDbName = $"Busy{busyCompanyCode}_db120{financeYearLastDigits}";
-            string sqlite3DbName = $"party_information.db";
+            string sqlite3DbName = "party_information.db";
             string pathSeparator = "\\";
 
             // SQLite connection to create the database
@@ -118,7 +118,7 @@ namespace BusyBillByBillDataGet
                 serverConnection.Open();
 
                 // Step 5: Execute the main query from the SQL Server database
-                string query = $@"
+                string query = @"
                         WITH TransactionDetails AS (
                             SELECT 
                                 (SELECT Name FROM Master1 WHERE Code = TRAN3.MasterCode1) AS Account_Name,
@@ -219,7 +219,7 @@ namespace BusyBillByBillDataGet
                 accessConnection.Open();
 
                 // Step 5: Execute the main query from the Access database
-                string query = $@"
+                string query = @"
                                     SELECT 
                                         V.AccountName AS Account_Name,
                                         V.mastercode1,
